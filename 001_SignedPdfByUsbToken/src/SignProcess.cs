@@ -7,11 +7,9 @@ using System.IO;
 using iTextSharp.text;
 using iTextSharp.text.xml;
 using iTextSharp.text.pdf;
-using iTextSharp.text.pdf.parser;
 using Org.BouncyCastle.X509;
 using iTextSharp.text.html.simpleparser;
 using simpleParser = iTextSharp.text.html.simpleparser;
-using basicHTMLWorker = iTextSharp.text.html.simpleparser.HTMLWorker;
 using iTextSharp.text.pdf.security;
 using System.Security.Cryptography.X509Certificates;
 using Org.BouncyCastle.Crypto;
@@ -195,9 +193,9 @@ namespace SignedPdfByUsbToken
 
 				textField.Visibility = TextField.VISIBLE_BUT_DOES_NOT_PRINT;
 				textField.Options = TextField.MULTILINE;
-				textField.BackgroundColor = iTextSharp.text.BaseColor.WHITE;
-				textField.BorderColor = iTextSharp.text.BaseColor.RED;
-				textField.TextColor = iTextSharp.text.BaseColor.BLUE;
+				textField.BackgroundColor = iTextSharp.text.BaseColor.White;
+				textField.BorderColor = iTextSharp.text.BaseColor.Red;
+				textField.TextColor = iTextSharp.text.BaseColor.Blue;
 				textField.Text = strdata.ToString();
 
 				// Overwrites the MULTILINE option set above with the raw value 1.
@@ -255,14 +253,14 @@ namespace SignedPdfByUsbToken
 
                 PdfSignatureAppearance signatureappearance = stamp.SignatureAppearance;
                 iTextSharp.text.Rectangle rectangle = new iTextSharp.text.Rectangle(500,820, 590, 740);
-                rectangle.BackgroundColor = iTextSharp.text.BaseColor.RED;
+                rectangle.BackgroundColor = iTextSharp.text.BaseColor.Red;
 
                 signatureappearance.SetVisibleSignature(rectangle, 1, "Signature");
-                signatureappearance.SignatureRenderingMode = PdfSignatureAppearance.RenderingMode.DESCRIPTION;
+                signatureappearance.Render = PdfSignatureAppearance.SignatureRender.Description;
 
                 // CMS detached signature with no CRL, OCSP or timestamp; estimated size 0 lets
                 // iText choose the reserved space.
-                MakeSignature.SignDetached(signatureappearance, externalsignature, chain, null, null, null, 0, CryptoStandard.CMS);
+                MakeSignature.SignDetached(signatureappearance, externalsignature, chain, null, null, null, 0, CryptoStandard.Cms);
 
 
 
