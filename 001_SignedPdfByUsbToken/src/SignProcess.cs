@@ -126,8 +126,7 @@ namespace SignedPdfByUsbToken
             foreach (string line in arrText)
             {
             }
-            // Always returns null; the lines read above are discarded.
-            return arrLine;
+            return arrText;
            
         }
         public string tach_chuoisau(string s)
@@ -198,8 +197,6 @@ namespace SignedPdfByUsbToken
 				textField.TextColor = iTextSharp.text.BaseColor.Blue;
 				textField.Text = strdata.ToString();
 
-				// Overwrites the MULTILINE option set above with the raw value 1.
-				textField.Options = 1;
 				PdfFormField pdfformfield = textField.GetTextField();
 
 				stamper.AddAnnotation(pdfformfield, 1);
@@ -287,8 +284,7 @@ namespace SignedPdfByUsbToken
                 foreach (string d in Directory.GetDirectories(sPath).
                           Where(f => f.Contains(extension1) || f.Contains(extension2)))
                 {
-                    // The recursive result is discarded, so only top-level files are returned.
-                    ListFilesInFolder(d);
+                    mang.AddRange(ListFilesInFolder(d));
                 }
             }
             catch (Exception ex)

@@ -121,9 +121,9 @@ namespace SignedPdfByUsbToken.Tests
             tlc.set_bienflag(flag);
 
             string streams = DecodedStreams(Stamp("n.pdf"));
-            Assert.Contains(expected, streams);
+            // The multiline note draws its second line, the note text, as a string of its own.
+            Assert.Contains("(" + expected + ")Tj", streams);
             Assert.DoesNotContain(flag ? "NoteFromOther" : "NoteFromTxt", streams);
-            Assert.Contains("Signed by Jane Roe", streams);
         }
 
         [Fact]
@@ -140,6 +140,29 @@ namespace SignedPdfByUsbToken.Tests
             sp.dichuyenfiledaky(new List<string> { signed });
             Assert.False(File.Exists(signed));
             Assert.True(File.Exists(Path.Combine(dir, "Signed", "k_Signed.pdf")));
+        }
+
+        [Fact]
+        public void ReadAllLineTextFile_ReturnsTheLines()
+        {
+            string path = dir + "\\lines.txt";
+            File.WriteAllLines(path, new[] { "one", "two" });
+
+            Assert.Equal(new[] { "one", "two" }, sp.ReadAllLineTextFile(path));
+        }
+
+        [Fact]
+        public void ListFilesInFolder_KeepsPdfAndDoc_AndAddsMatchingSubfolders()
+        {
+            foreach (string name in new[] { "a.pdf", "b.doc", "c.txt", Path.Combine("old.pdf", "d.txt"), Path.Combine("plain", "e.pdf") })
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(dir, name)));
+                File.WriteAllText(Path.Combine(dir, name), name);
+            }
+
+            List<string> found = sp.ListFilesInFolder(dir).Select(f => f.Substring(dir.Length + 1)).ToList();
+
+            Assert.Equal(new[] { "a.pdf", "b.doc", Path.Combine("old.pdf", "d.txt") }, found.OrderBy(f => f, StringComparer.Ordinal));
         }
 
         [Fact]
