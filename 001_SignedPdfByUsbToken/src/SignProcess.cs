@@ -82,6 +82,7 @@ namespace SignedPdfByUsbToken
 
                 chuoibam = BitConverter.ToString(
                              hashAlgor.ComputeHash(fs));
+                fs.Close();
                 return chuoibam;
             }
             catch (Exception ex)
@@ -135,9 +136,8 @@ namespace SignedPdfByUsbToken
             try
             {
                 int index = s.LastIndexOf(".");
-                 // Takes exactly three characters after the last dot, so "a.pdf" gives "pdf" and
-                 // "a.js" throws and returns an empty string.
-                 chuoisau = s.Substring(index+1, 3);
+                 // Takes everything after the last dot, so "a.pdf" gives "pdf" and "a.js" gives "js".
+                 chuoisau = s.Substring(index+1);
             }
             catch (Exception ex)
             {
@@ -161,6 +161,7 @@ namespace SignedPdfByUsbToken
 
         public void signintoPdf(string pathfile) 
         {
+            FileStream file = null;
             try 
             {
                 SignProcess sp = new SignProcess();
@@ -173,7 +174,7 @@ namespace SignedPdfByUsbToken
                 // "C:\x\a_Signed.pdf", overwriting any earlier copy.
                 pathsignedfile1 = sp.tach_chuoitruoc(pathfile);
                 pathsignedfile = pathsignedfile1 + "_Signed.pdf";
-				FileStream file = new FileStream(pathsignedfile, FileMode.Create, FileAccess.Write);
+				file = new FileStream(pathsignedfile, FileMode.Create, FileAccess.Write);
                 PdfStamper stamper = new PdfStamper(reader, file);
 
 
@@ -212,12 +213,19 @@ namespace SignedPdfByUsbToken
                  // no signed copy.
                  Console.Write("File is protected by pass or is locked.");
             }
-
+            finally
+            {
+                // PdfStamper.Close leaves the output stream open, so it is closed here, also after
+                // a failure.
+                if (file != null)
+                    file.Close();
+            }
 		
 		}
 
         public void signintoPdfbyUSBToken(string pathfile, X509Certificate2 cert)
         {
+            FileStream file = null;
             try
             {
                 SignProcess sp = new SignProcess();
@@ -242,7 +250,7 @@ namespace SignedPdfByUsbToken
 
                 PdfReader pdfreader = new PdfReader(pathfile);
 
-                FileStream file = new FileStream(pathsignedfile, FileMode.Create);
+                file = new FileStream(pathsignedfile, FileMode.Create);
 
                 // The '\0' version keeps the original PDF version; the field name "Signature" must
                 // not already exist in the document.
@@ -265,6 +273,12 @@ namespace SignedPdfByUsbToken
             catch (Exception ex)
             {
                 Console.Write("File is protected by pass or is locked.");
+            }
+            finally
+            {
+                // Signing leaves the output stream open, so it is closed here, also after a failure.
+                if (file != null)
+                    file.Close();
             }
         }
         public List<string> ListFilesInFolder(string sPath)
@@ -343,7 +357,9 @@ namespace SignedPdfByUsbToken
                 signintoPdfbyUSBToken(mang_file[i].ToString(), cert);
             }
 
-            // An empty list throws here after signing nothing.
+            // An empty list signs nothing and names no folder.
+            if (mang_file.Count == 0)
+                return;
             string pathfolder = mang_file[0].ToString();
             string filename = pathfolder.Substring(pathfolder.LastIndexOf("\\"));
             int lengthname = pathfolder.Length;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Threading;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 using SignedPdfByUsbToken;
@@ -57,16 +56,10 @@ namespace SignedPdfByUsbToken.Tests
             return ok;
         }
 
-        // The port's PdfStamper.Close leaves signintoPdf's FileStream open until it is finalized
-        // (MainWindow's GC.Collect calls allow for such handles). It runs on a thread of its own,
-        // so that no stack still holds the stream when the collection runs.
+        // The stamped copy is read right away, so signintoPdf must have closed it.
         private string Stamp(string name)
         {
-            Thread thread = new Thread(() => sp.signintoPdf(MakePdf(name)));
-            thread.Start();
-            thread.Join();
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
+            sp.signintoPdf(MakePdf(name));
             return dir + "\\" + Path.GetFileNameWithoutExtension(name) + "_Signed.pdf";
         }
 
@@ -108,6 +101,8 @@ namespace SignedPdfByUsbToken.Tests
             Assert.True(SignatureVerifies(dir + "\\a_Signed.pdf"));
             Assert.True(SignatureVerifies(dir + "\\b_Signed.pdf"));
             Assert.True(Directory.Exists(Path.Combine(dir, "Signed")));
+
+            sp.Ky_mangfile(new List<string>(), TokenCertificate());
         }
 
         [Theory]
@@ -187,7 +182,7 @@ namespace SignedPdfByUsbToken.Tests
         public void TachChuoi_SplitsAtLastDot()
         {
             Assert.Equal("pdf", sp.tach_chuoisau("C:\\x\\a.b.pdf"));
-            Assert.Equal("", sp.tach_chuoisau("a.js"));
+            Assert.Equal("js", sp.tach_chuoisau("a.js"));
             Assert.Equal("C:\\x\\a.b", sp.tach_chuoitruoc("C:\\x\\a.b.pdf"));
             Assert.Equal("", sp.tach_chuoitruoc("nodot"));
         }
