@@ -9,6 +9,7 @@ using System.Net.Http;
 using System.Net.Http.Handlers;
 using System.Net.Http.Headers;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -140,8 +141,8 @@ namespace WPFUpload
                 }
                 else
                 {
-                    // _files is filled only in the unsigned branch. That is the list the upload
-                    // reply is matched against.
+                    // _files is filled with the files that are uploaded, the signed ones in signing
+                    // mode. That is the list the upload reply is matched against.
                     _files.Clear();
                     string[] files = source.GetFileType(fileT);
                     List<string> mang = new List<string>();
@@ -192,8 +193,8 @@ namespace WPFUpload
                                         position = fileFullName.LastIndexOf(@"\");
                                         var subfileFullName = fileFullName.Substring(position + 1);
                                         // File.Move throws if a file of that name already exists
-                                        // in Signed. The empty catch below then swallows the
-                                        // error, and the upload of Signed still runs.
+                                        // in Signed. The catch below then logs the error and the
+                                        // tick ends without uploading.
                                         File.Move(mangSigned[i].ToString(), folder + @"\Signed\" + subfileFullName);
                                     }
                                 }
@@ -211,7 +212,9 @@ namespace WPFUpload
                         }
                         catch (Exception ex1)
                         {
-
+                            LogText("Lỗi !!!");
+                            LogText(ex1.Message);
+                            return;
                         }
 
                         SignProcess _fsignProcess = new SignProcess();
@@ -220,6 +223,10 @@ namespace WPFUpload
                         listfilesinfolderSigned = _fsignProcess.ListFilesInFolder(folder + @"\Signed");
                         // Convert List to Array object
                         string[] filesSigned = listfilesinfolderSigned.ToArray(); ;
+                        foreach (var itemFile in filesSigned)
+                        {
+                            _files.Add(itemFile);
+                        }
 
                         UploadFiles(filesSigned);
                         _fsignProcess = null;
@@ -290,11 +297,14 @@ namespace WPFUpload
                 client.SendAsync(request).
                     ContinueWith(task =>
                                  {
+                                     // The send is over, so the files' streams and the client are
+                                     // released before the files are copied and deleted.
+                                     request.Dispose();
+                                     client.Dispose();
 
-                                     // Reading task.Result throws if the send faulted. Such an
-                                     // exception is not inside the surrounding try, which only
-                                     // covers building and starting the request.
-                                     if (task.Result.IsSuccessStatusCode)
+                                     // task.Result is read only when the send completed; a send
+                                     // that faulted or was canceled shows the error status below.
+                                     if (task.Status == TaskStatus.RanToCompletion && task.Result.IsSuccessStatusCode)
                                      {
                                          ThreadSafeUpdateStatus(string.Format("Đính kèm thành công {0} files", files.Count()));
                                          var readTask = task.Result.Content.ReadAsStringAsync();
@@ -308,9 +318,10 @@ namespace WPFUpload
                                          {
                                              // The list entry is matched by substring, so the
                                              // first path that contains the returned name wins.
-                                             // With no match the result is null.
-                                             string filename = _files.FirstOrDefault(i => i.Contains(item.name));
-                                             string listitem = _files.FirstOrDefault(i => i.Contains(item.name));
+                                             // With no match the result is null. _files is searched
+                                             // on the UI thread, where it is changed.
+                                             string filename = Application.Current.Dispatcher.Invoke(() => _files.FirstOrDefault(i => i.Contains(item.name)));
+                                             string listitem = filename;
                                              // This continuation runs off the UI thread, so _files
                                              // and the log are changed only through the
                                              // dispatcher. Invoke blocks until the UI thread has
@@ -353,6 +364,10 @@ namespace WPFUpload
             }
             catch (Exception ex)
             {
+                // Closes the files already added to the request.
+                result.Dispose();
+                ThreadSafeUpdateStatus("Lỗi! Không đính kèm file được");
+                LogText(ex.Message);
             }
         }
 
@@ -388,7 +403,8 @@ namespace WPFUpload
                 string scanfolder = Properties.Settings.Default.FolderScan;
                 string folderbackup = scanfolder + @"\backup";
 
-                string sourcePath = Path.Combine(scanfolder, fileName);
+                // The file's own folder: the scan folder, or its Signed subfolder in signing mode.
+                string sourcePath = Path.Combine(Path.GetDirectoryName(fileFullName), fileName);
                 string destinationPath = Path.Combine(folderbackup, fileName);
 
                 // The name comes from the server's JSON reply, so it is checked to stay inside the
@@ -407,15 +423,23 @@ namespace WPFUpload
                 File.Copy(sourcePath, destinationPath, true);
 
                 // The file deleted is the full path matched from _files, which can differ from
-                // sourcePath built from the reply name. In signing mode _files stays empty, so
-                // this path is null here.
+                // sourcePath built from the reply name.
                 File.Delete(fileFullName);
 
             }
             catch (IOException ex)
             {
-                LogText("Lỗi! không xóa file sau khi đính kèm");
-                LogText(ex.Message);
+                // DeleteFile runs in the upload continuation, off the UI thread.
+                Application.Current.Dispatcher.Invoke(
+                        DispatcherPriority.Normal,
+                        new Action(
+                            delegate()
+                            {
+                                LogText("Lỗi! không xóa file sau khi đính kèm");
+                                LogText(ex.Message);
+                            }
+                )
+                );
             }
         }
 
