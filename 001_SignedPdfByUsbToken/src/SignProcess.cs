@@ -22,12 +22,6 @@ namespace SignedPdfByUsbToken
     /// </summary>
     public class SignProcess
     {
-        private string[] fileNames = null;
-        private string chuoibam = "";
-        private string chuoi1; private string chuoi2; private string chuoi3;
-        private string strdata;
-        private List<string> mang_tenfile = new List<string>();
-        private List<string> mang_signedfile = new List<string>();
         /// <summary>
         /// Equal only when the SHA-256 digests of both arrays match; a null array throws from
         /// ComputeHash.
@@ -80,7 +74,7 @@ namespace SignedPdfByUsbToken
                 // result is hex pairs joined by dashes, and any error yields an empty string.
                 HashAlgorithm hashAlgor = HashAlgorithm.Create();
 
-                chuoibam = BitConverter.ToString(
+                string chuoibam = BitConverter.ToString(
                              hashAlgor.ComputeHash(fs));
                 fs.Close();
                 return chuoibam;
@@ -121,12 +115,8 @@ namespace SignedPdfByUsbToken
         }
         public string[] ReadAllLineTextFile(string pathfile)
         {
-            string[] arrLine = null;
             string[] arrText = null;
             arrText = File.ReadAllLines(pathfile); //Read All Text Line
-            foreach (string line in arrText)
-            {
-            }
             return arrText;
            
         }
@@ -164,7 +154,6 @@ namespace SignedPdfByUsbToken
             FileStream file = null;
             try 
             {
-                SignProcess sp = new SignProcess();
 				ThietLapCacBien tlc = new ThietLapCacBien();
                 string pathsignedfile;
                 string pathsignedfile1;
@@ -172,7 +161,7 @@ namespace SignedPdfByUsbToken
                 PdfReader reader = new PdfReader(pathfile);
                 // The output name keeps the folder and drops the extension: "C:\x\a.pdf" becomes
                 // "C:\x\a_Signed.pdf", overwriting any earlier copy.
-                pathsignedfile1 = sp.tach_chuoitruoc(pathfile);
+                pathsignedfile1 = tach_chuoitruoc(pathfile);
                 pathsignedfile = pathsignedfile1 + "_Signed.pdf";
 				file = new FileStream(pathsignedfile, FileMode.Create, FileAccess.Write);
                 PdfStamper stamper = new PdfStamper(reader, file);
@@ -182,7 +171,8 @@ namespace SignedPdfByUsbToken
 
 				// The note text comes from the static settings in ThietLapCacBien, so whichever
 				// caller set them last decides the second line.
-				if (tlc.get_bienflag() == true)
+				string strdata;
+				if (tlc.get_bienflag())
 					strdata = "Signed by Jane Roe" + System.Environment.NewLine + tlc.get_strfiletxt() + System.Environment.NewLine + t + System.Environment.NewLine + "PublicKey: ";
 				else
 					strdata = "Signed by Jane Roe" + System.Environment.NewLine + tlc.get_strfilekhac() + System.Environment.NewLine + t + System.Environment.NewLine + "PublicKey: ";
@@ -196,7 +186,7 @@ namespace SignedPdfByUsbToken
 				textField.BackgroundColor = iTextSharp.text.BaseColor.White;
 				textField.BorderColor = iTextSharp.text.BaseColor.Red;
 				textField.TextColor = iTextSharp.text.BaseColor.Blue;
-				textField.Text = strdata.ToString();
+				textField.Text = strdata;
 
 				PdfFormField pdfformfield = textField.GetTextField();
 
@@ -228,10 +218,9 @@ namespace SignedPdfByUsbToken
             FileStream file = null;
             try
             {
-                SignProcess sp = new SignProcess();
                 string pathsignedfile;
                 string pathsignedfile1;
-                pathsignedfile1 = sp.tach_chuoitruoc(pathfile);
+                pathsignedfile1 = tach_chuoitruoc(pathfile);
                 pathsignedfile = pathsignedfile1 + "_Signed.pdf";
 
                 PdfReader reader = new PdfReader(pathfile);
@@ -247,8 +236,6 @@ namespace SignedPdfByUsbToken
                 // which may prompt for the token PIN.
                 IExternalSignature externalsignature = new X509Certificate2Signature(cert, "SHA-256");
 
-
-                PdfReader pdfreader = new PdfReader(pathfile);
 
                 file = new FileStream(pathsignedfile, FileMode.Create);
 
@@ -361,7 +348,6 @@ namespace SignedPdfByUsbToken
             if (mang_file.Count == 0)
                 return;
             string pathfolder = mang_file[0].ToString();
-            string filename = pathfolder.Substring(pathfolder.LastIndexOf("\\"));
             int lengthname = pathfolder.Length;
             int startnamefile = pathfolder.LastIndexOf("\\") + 1;
             string s1 = pathfolder.Remove(startnamefile, lengthname - startnamefile);
