@@ -33,11 +33,8 @@ namespace WPFUpload
             get { return _files; }
         }
         private ObservableCollection<string> _files = new ObservableCollection<string>();
-        private List<string> mang_signedfile = new List<string>();
-        private List<string> mang_signedfile2 = new List<string>();
         private List<string> listfilesinfolderSigned = new List<string>();
         private X509Certificate2 cert = null;
-        private volatile bool shutdownthread = false;
 
         public MainWindow()
         {
@@ -146,13 +143,11 @@ namespace WPFUpload
                     _files.Clear();
                     string[] files = source.GetFileType(fileT);
                     List<string> mang = new List<string>();
-                    List<string> mangUpload = new List<string>();
                     List<string> mangSigned = new List<string>();
 
                     foreach (var itemFile in files)
                     {
                         mang.Add(itemFile);
-                        mangUpload.Add(itemFile);
                     }
 
                     // When signing is on, the user is asked for a certificate from the CurrentUser
@@ -182,7 +177,7 @@ namespace WPFUpload
                                 mangSigned = _msignProcess.ListFilesInFolder(folder);
                                 for (int i = 0; i < mangSigned.Count; i++)
                                 {
-                                    var fileFullName = mangSigned[i].ToString();
+                                    var fileFullName = mangSigned[i];
                                     // Only files whose path contains "_Signed" are moved into the
                                     // Signed subfolder. Files that were not signed stay in the
                                     // scan folder.
@@ -195,7 +190,7 @@ namespace WPFUpload
                                         // File.Move throws if a file of that name already exists
                                         // in Signed. The catch below then logs the error and the
                                         // tick ends without uploading.
-                                        File.Move(mangSigned[i].ToString(), folder + @"\Signed\" + subfileFullName);
+                                        File.Move(fileFullName, folder + @"\Signed\" + subfileFullName);
                                     }
                                 }
                                 _msignProcess = null;
@@ -222,7 +217,7 @@ namespace WPFUpload
                         // earlier runs.
                         listfilesinfolderSigned = _fsignProcess.ListFilesInFolder(folder + @"\Signed");
                         // Convert List to Array object
-                        string[] filesSigned = listfilesinfolderSigned.ToArray(); ;
+                        string[] filesSigned = listfilesinfolderSigned.ToArray();
                         foreach (var itemFile in filesSigned)
                         {
                             _files.Add(itemFile);
@@ -311,7 +306,7 @@ namespace WPFUpload
                                          // The reply body is expected to be a JSON array of
                                          // FileDesc items, one per accepted file, each giving a
                                          // name and a size.
-                                         dynamic json = JsonConvert.DeserializeObject<List<FileDesc>>(readTask.Result);
+                                         List<FileDesc> json = JsonConvert.DeserializeObject<List<FileDesc>>(readTask.Result);
 
                                          // xoa cac file trong main folder
                                          foreach (var item in json)
@@ -373,8 +368,6 @@ namespace WPFUpload
 
         void HttpSendProgress(object sender, HttpProgressEventArgs e)
         {
-            var req = sender as HttpRequestMessage;
-
             // Progress events come from the sending thread, so the bar is updated through
             // BeginInvoke rather than set directly.
             ProgressBar.Dispatcher.BeginInvoke(DispatcherPriority.Normal,
